@@ -112,7 +112,7 @@ namespace AutoNumInstaller
                 }
                 WriteToLog("WSSRoot " + sWSSRoot);
 
-                string sStsAdm = "\"" + sWSSRoot + "bin\\stsadm.exe\"";
+                string sStsAdm = sWSSRoot + "bin\\stsadm.exe";
                 WriteToLog("StsAdd " + sStsAdm);
 
                 string sLocation = System.Reflection.Assembly.GetExecutingAssembly().Location;

@@ -6,7 +6,6 @@ using System.Web.UI.WebControls;
 using System.ComponentModel;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.WebControls;
-using Microsoft.SharePoint.Navigation;
 using Microsoft.SharePoint.Utilities;
 using System.Xml.Serialization;
 using System.Diagnostics.CodeAnalysis;

@@ -1,8 +1,6 @@
 using System; 
 using System.Collections.Generic; 
 using Microsoft.SharePoint; 
-using Microsoft.SharePoint.Workflow;
-using Microsoft.SharePoint.Administration;
 using System.IO;
 
 namespace Lorlevo.MOSS2007.Features
