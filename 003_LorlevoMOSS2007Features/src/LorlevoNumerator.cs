@@ -603,13 +603,12 @@ namespace Lorlevo.MOSS2007.Features
                 switch (sReset)
                 {
                     case "each day":
-                        // Only the day of the month is compared, so the same day number in another
-                        // month does not reset the counter. The month rule has the same limit
-                        // across years.
-                        if (DateTime.Now.Day != dt.Day) iCounter = 1;
+                        // The whole date is compared, so the counter resets when the date changes;
+                        // the month rule compares the year as well as the month.
+                        if (DateTime.Now.Date != dt.Date) iCounter = 1;
                         break;
                     case "each month":
-                        if (DateTime.Now.Month != dt.Month) iCounter = 1;
+                        if (DateTime.Now.Month != dt.Month || DateTime.Now.Year != dt.Year) iCounter = 1;
                         break;
                     case "each year":
                         if (DateTime.Now.Year != dt.Year) iCounter = 1;
