@@ -1,0 +1,136 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using Microsoft.SharePoint;
+using Xunit;
+
+namespace AutoRef.Tests
+{
+    // LorlevoNumerator fired by the event host on a farm that the real installer set up; the config
+    // lists are made by the settings page, and records are written as AutoNumEdit.bSave_Click does.
+    public class NumeratorTests : IClassFixture<Farm>
+    {
+        Farm farm;
+        string year = DateTime.Now.ToString("yy");
+
+        public NumeratorTests(Farm farm)
+        {
+            this.farm = farm;
+            Environment.SetEnvironmentVariable("SP_FARM", farm.Folder);
+            farm.Request("/_layouts/ws_autorefconfig.aspx", null);
+        }
+
+        SPList ConfigList
+        {
+            get { return new SPSite(farm.Url).RootWeb.Lists["Lorlevo AutoRef Config"]; }
+        }
+
+        SPListItem Config(string url, string format, int counter, int minLength, string reset = "Never", int useMainCounter = 0)
+        {
+            SPListItem item = ConfigList.Items.Add();
+            item["Field Name"] = "Ref No";
+            item["IsMain"] = 0;
+            item["URL"] = farm.Url + url + ", " + farm.Url + url;
+            item["Format"] = format;
+            item["UseMainCounter"] = useMainCounter;
+            item["Counter"] = System.Convert.ToDouble(counter);
+            item["MinLength"] = minLength.ToString();
+            item["Internal Name"] = "Ref_x0020_No";
+            item["Counter Reset"] = reset;
+            item["YearDigits"] = 2;
+            item.Update();
+            return item;
+        }
+
+        [Fact]
+        public void ListItemGetsItsNumberAndTheCounterMovesOn()
+        {
+            farm.Host("createlist", "Orders", "generic", "Ref No");
+            SPListItem config = Config("/Lists/Orders", "O{{YEAR}}.{{MONTH}}.{{DAY}}-{{COUNTER}}", 7, 3);
+
+            Dictionary<string, string> item = farm.Host("additem", "Orders", "First");
+
+            Assert.Equal("O" + year + "." + DateTime.Now.ToString("MM.dd") + "-007", item["Ref No"]);
+            Assert.Equal("8", ConfigList.GetItemById(config.ID)["Counter"].ToString());
+        }
+
+        [Fact]
+        public void LongestConfigUrlWinsAndAnItemUnderNoneStaysEmpty()
+        {
+            farm.Host("createlist", "Sales", "generic", "Ref No");
+            farm.Host("createlist", "Other", "library", "Ref No");
+            Config("/Lists/Sal", "SHORT-{{COUNTER}}", 1, 0);
+            Config("/Lists/Sales", "LONG-{{COUNTER}}", 1, 0);
+
+            Assert.Equal("LONG-1", farm.Host("additem", "Sales", "a")["Ref No"]);
+            Assert.Equal("", farm.Host("upload", "Other", "a.doc")["Ref No"]);
+        }
+
+        [Fact]
+        public void DocumentAddedAgainAtTheSamePathKeepsItsNumber()
+        {
+            farm.Host("createlist", "Contracts", "library", "Ref No");
+            Config("/Contracts", "C-{{COUNTER}}", 1, 2);
+
+            Assert.Equal("C-01", farm.Host("upload", "Contracts", "a.doc")["Ref No"]);
+            Assert.Equal("C-02", farm.Host("upload", "Contracts", "b.doc")["Ref No"]);
+            Assert.Equal("C-01", farm.Host("upload", "Contracts", "a.doc")["Ref No"]);
+        }
+
+        [Fact]
+        public void EditingKeepsTheNumber()
+        {
+            farm.Host("createlist", "Tickets", "generic", "Ref No");
+            Config("/Lists/Tickets", "T-{{COUNTER}}", 4, 0);
+            Dictionary<string, string> item = farm.Host("additem", "Tickets", "First");
+
+            Dictionary<string, string> edited = farm.Host("edit", "Tickets", item["ID"], "Ref No=changed", "Title=Renamed");
+
+            Assert.Equal("Renamed", edited["Title"]);
+            Assert.Equal("T-4", edited["Ref No"]);
+        }
+
+        [Fact]
+        public void EachDayResetsOnTheSameDayNumberOfAnotherMonth()
+        {
+            farm.Host("createlist", "Daily", "generic", "Ref No");
+            SPListItem config = Config("/Lists/Daily", "D-{{COUNTER}}", 9, 0, "Each day");
+            config["Last Reset Date"] = DateTime.Now.AddMonths(-1);
+            config.Update();
+
+            Assert.Equal("D-1", farm.Host("additem", "Daily", "a")["Ref No"]);
+            Assert.Equal("D-2", farm.Host("additem", "Daily", "b")["Ref No"]);
+        }
+
+        [Fact]
+        public void GlobalCounterTakesTheNumberFromTheMainRecord()
+        {
+            farm.Host("createlist", "Shared", "generic", "Ref No");
+            Config("/Lists/Shared", "G-{{COUNTER}}", 1, 0, useMainCounter: 1);
+            SPListItem main = ConfigList.GetItems(new SPQuery { Query = "<Where><Eq><FieldRef Name=\"IsMain\" /><Value Type=\"Boolean\">1</Value></Eq></Where>" })[0];
+            main["Counter"] = 41;
+            main["MinLength"] = 4;
+            main.Update();
+
+            Assert.Equal("G-0042", farm.Host("additem", "Shared", "a")["Ref No"]);
+            Assert.Equal("42", ConfigList.GetItemById(main.ID)["Counter"].ToString());
+        }
+
+        [Fact]
+        public void ExpiredTrialWritesTheNoticeAndKeepsTheCounter()
+        {
+            farm.Host("createlist", "Late", "generic", "Ref No");
+            SPListItem config = Config("/Lists/Late", "L-{{COUNTER}}", 3, 0);
+            File.SetLastWriteTime(farm.Marker, DateTime.Now.AddDays(-31));
+            try
+            {
+                Assert.Equal("Trial expired", farm.Host("additem", "Late", "a")["Ref No"]);
+                Assert.Equal("3", ConfigList.GetItemById(config.ID)["Counter"].ToString());
+            }
+            finally
+            {
+                File.SetLastWriteTime(farm.Marker, DateTime.Now);
+            }
+        }
+    }
+}
