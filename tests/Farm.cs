@@ -7,6 +7,7 @@ using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
+using Microsoft.SharePoint;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -37,6 +38,16 @@ namespace AutoRef.Tests
         static string FindTop(string folder)
         {
             return System.IO.File.Exists(Path.Combine(folder, "AutoRef.slnx")) ? folder : FindTop(Path.GetDirectoryName(folder.TrimEnd('/')));
+        }
+
+        public SPList ConfigList
+        {
+            get { return new SPSite(Url).RootWeb.Lists["Lorlevo AutoRef Config"]; }
+        }
+
+        public SPListItem MainRecord
+        {
+            get { return ConfigList.GetItems(new SPQuery { Query = "<Where><Eq><FieldRef Name=\"IsMain\" /><Value Type=\"Boolean\">1</Value></Eq></Where>" })[0]; }
         }
 
         public string Marker

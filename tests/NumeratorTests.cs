@@ -20,14 +20,9 @@ namespace AutoRef.Tests
             farm.Request("/_layouts/ws_autorefconfig.aspx", null);
         }
 
-        SPList ConfigList
-        {
-            get { return new SPSite(farm.Url).RootWeb.Lists["Lorlevo AutoRef Config"]; }
-        }
-
         SPListItem Config(string url, string format, int counter, int minLength, string reset = "Never", int useMainCounter = 0)
         {
-            SPListItem item = ConfigList.Items.Add();
+            SPListItem item = farm.ConfigList.Items.Add();
             item["Field Name"] = "Ref No";
             item["IsMain"] = 0;
             item["URL"] = farm.Url + url + ", " + farm.Url + url;
@@ -51,7 +46,7 @@ namespace AutoRef.Tests
             Dictionary<string, string> item = farm.Host("additem", "Orders", "First");
 
             Assert.Equal("O" + year + "." + DateTime.Now.ToString("MM.dd") + "-007", item["Ref No"]);
-            Assert.Equal("8", ConfigList.GetItemById(config.ID)["Counter"].ToString());
+            Assert.Equal("8", farm.ConfigList.GetItemById(config.ID)["Counter"].ToString());
         }
 
         [Fact]
@@ -107,13 +102,13 @@ namespace AutoRef.Tests
         {
             farm.Host("createlist", "Shared", "generic", "Ref No");
             Config("/Lists/Shared", "G-{{COUNTER}}", 1, 0, useMainCounter: 1);
-            SPListItem main = ConfigList.GetItems(new SPQuery { Query = "<Where><Eq><FieldRef Name=\"IsMain\" /><Value Type=\"Boolean\">1</Value></Eq></Where>" })[0];
+            SPListItem main = farm.MainRecord;
             main["Counter"] = 41;
             main["MinLength"] = 4;
             main.Update();
 
             Assert.Equal("G-0042", farm.Host("additem", "Shared", "a")["Ref No"]);
-            Assert.Equal("42", ConfigList.GetItemById(main.ID)["Counter"].ToString());
+            Assert.Equal("42", farm.ConfigList.GetItemById(main.ID)["Counter"].ToString());
         }
 
         [Fact]
@@ -125,7 +120,7 @@ namespace AutoRef.Tests
             try
             {
                 Assert.Equal("Trial expired", farm.Host("additem", "Late", "a")["Ref No"]);
-                Assert.Equal("3", ConfigList.GetItemById(config.ID)["Counter"].ToString());
+                Assert.Equal("3", farm.ConfigList.GetItemById(config.ID)["Counter"].ToString());
             }
             finally
             {

@@ -21,11 +21,6 @@ namespace AutoRef.Tests
             source = Uri.EscapeDataString(farm.Url + "/_layouts/ws_autorefconfig.aspx");
         }
 
-        SPList ConfigList
-        {
-            get { return new SPSite(farm.Url).RootWeb.Lists["Lorlevo AutoRef Config"]; }
-        }
-
         Result Post(string page, Dictionary<string, string> values)
         {
             Dictionary<string, string> form = Farm.Form(farm.Request(page, null).Output);
@@ -45,7 +40,7 @@ namespace AutoRef.Tests
 
         SPListItem Stored(string url)
         {
-            foreach (SPListItem item in ConfigList.Items)
+            foreach (SPListItem item in farm.ConfigList.Items)
                 if (item["URL"] != null && item["URL"].ToString() == url + ", " + url)
                     return item;
             return null;
@@ -123,13 +118,13 @@ namespace AutoRef.Tests
 
             Result saved = Post(page, new Dictionary<string, string> { { Edit + "tbFormat", "E-{{COUNTER}}" }, { Edit + "fldCounter", "12" }, { Edit + "bSave", "Save" } });
             Assert.Equal(302, saved.Status);
-            SPListItem item = ConfigList.GetItemById(id);
+            SPListItem item = farm.ConfigList.GetItemById(id);
             Assert.Equal("E-{{COUNTER}}", item["Format"]);
             Assert.Equal(12, item["Counter"]);
 
             Result deleted = Post(page, new Dictionary<string, string> { { Edit + "bDelete", "Delete" } });
             Assert.Equal(302, deleted.Status);
-            Assert.Throws<ArgumentException>(() => ConfigList.GetItemById(id));
+            Assert.Throws<ArgumentException>(() => farm.ConfigList.GetItemById(id));
         }
 
         [Fact]
@@ -150,7 +145,7 @@ namespace AutoRef.Tests
         {
             farm.Request("/_layouts/ws_autorefconfig.aspx", null);
             string page = "/_layouts/ws_autorefglobalcounter.aspx?ACTION=EDIT&SOURCE=" + source;
-            SPListItem main = ConfigList.GetItems(new SPQuery { Query = "<Where><Eq><FieldRef Name=\"IsMain\" /><Value Type=\"Boolean\">1</Value></Eq></Where>" })[0];
+            SPListItem main = farm.MainRecord;
             main["Counter"] = 77;
             main.Update();
 
@@ -158,7 +153,7 @@ namespace AutoRef.Tests
 
             Result saved = Post(page, new Dictionary<string, string> { { "ctl00$PlaceHolderMain$GlobalCounterEdit1$fldCounter", "100" }, { "ctl00$PlaceHolderMain$GlobalCounterEdit1$bSave", "Save" } });
             Assert.Equal(302, saved.Status);
-            Assert.Equal(100, ConfigList.GetItemById(main.ID)["Counter"]);
+            Assert.Equal(100, farm.ConfigList.GetItemById(main.ID)["Counter"]);
         }
     }
 }

@@ -93,15 +93,21 @@ namespace Microsoft.SharePoint
             return list;
         }
 
+        // This list's element in a site's element.
+        private XElement In(XElement site)
+        {
+            return site.Elements("list").First(l => (string)l.Attribute("id") == ID.ToString());
+        }
+
         // Runs a change on this list's element in the stored site.
         internal void Edit(Action<XElement> change)
         {
-            SPStore.Edit(ParentWeb.Site.File, site => change(site.Elements("list").First(l => (string)l.Attribute("id") == ID.ToString())));
+            SPStore.Edit(ParentWeb.Site.File, site => change(In(site)));
         }
 
         internal XElement Stored
         {
-            get { return SPStore.Load(ParentWeb.Site.File).Elements("list").First(l => (string)l.Attribute("id") == ID.ToString()); }
+            get { return In(SPStore.Load(ParentWeb.Site.File)); }
         }
 
         public Guid ID
@@ -128,7 +134,12 @@ namespace Microsoft.SharePoint
 
         public SPFieldCollection Fields
         {
-            get { return new SPFieldCollection(this, Stored.Elements("field").Select(f => SPField.Of(this, f)).ToList()); }
+            get { return FieldsOf(Stored); }
+        }
+
+        private SPFieldCollection FieldsOf(XElement stored)
+        {
+            return new SPFieldCollection(this, stored.Elements("field").Select(f => SPField.Of(this, f)).ToList());
         }
 
         public SPListItemCollection Items
@@ -149,9 +160,8 @@ namespace Microsoft.SharePoint
         internal List<SPListItem> ReadItems()
         {
             XElement stored = Stored;
-            List<SPField> fields = stored.Elements("field").Select(f => SPField.Of(this, f)).ToList();
-            SPFieldCollection collection = new SPFieldCollection(this, fields);
-            return stored.Elements("item").Select(i => new SPListItem(this, collection, fields.Where(f => i.Attribute(f.InternalName) != null)
+            SPFieldCollection fields = FieldsOf(stored);
+            return stored.Elements("item").Select(i => new SPListItem(this, fields, fields.Cast<SPField>().Where(f => i.Attribute(f.InternalName) != null)
                 .ToDictionary(f => f.InternalName, f => SPField.Parse(f.Type, (string)i.Attribute(f.InternalName))))).ToList();
         }
 
