@@ -23,6 +23,11 @@ namespace AutoRef.Tests
                 Assert.Contains("-o deploysolution -name AutoRefPackage.wsp", log);
                 Assert.Contains("-o execadmsvcjobs", log);
 
+                Result withoutAction = Farm.Run("mono", farm.Folder, "AutoNumInstaller.exe");
+                Assert.Equal(0, withoutAction.Exit);
+                Assert.True(File.Exists(Path.Combine(farm.Folder, "solutions", "AutoRefPackage.wsp")));
+                Assert.DoesNotContain("-o retractsolution", farm.Read("c:\\LorlevoLogs\\LorlevoInstaller.log"));
+
                 Result uninstall = farm.Installer("uninstall");
                 Assert.Equal(0, uninstall.Exit);
                 Assert.False(File.Exists(Path.Combine(farm.Folder, "solutions", "AutoRefPackage.wsp")));

@@ -28,27 +28,29 @@ namespace AutoNumInstaller
             p.Start();
 
             if (waitForExit) p.WaitForExit();
+            p.Close();
         }
 
 
 
         /// <summary>
-        /// Adds Full permissions to a folder for a group of users.
-        /// In this case the group is set to "Everyone"
+        /// Adds Modify permissions to a folder for a group of users.
+        /// In this case the group is set to "WSS_WPG", which holds the accounts of SharePoint's
+        /// application pools, as on SharePoint's own LOGS folder
         /// </summary>
         /// <param name="p_strPath">The complete path to the folder</param>
         /// <returns>Either "OK" if the permissions where updated successfully, 
         ///          or a string "Message" that details what went wrong.</returns>
         private string AddFullPermissionsOnFolderForUser(String p_strPath)
         {
-            // get the security identifier for the Everyone group
-            SecurityIdentifier oSecIdentifier = new SecurityIdentifier("S-1-1-0");
+            // get the account of the WSS_WPG group
+            NTAccount oSecIdentifier = new NTAccount("WSS_WPG");
             try
             {
                 DirectoryInfo di = new DirectoryInfo(p_strPath);
                 DirectorySecurity fileSecurity = di.GetAccessControl();
-                fileSecurity.AddAccessRule(new FileSystemAccessRule(oSecIdentifier, FileSystemRights.FullControl, InheritanceFlags.ContainerInherit, PropagationFlags.None, AccessControlType.Allow));
-                fileSecurity.AddAccessRule(new FileSystemAccessRule(oSecIdentifier, FileSystemRights.FullControl, InheritanceFlags.ObjectInherit, PropagationFlags.None, AccessControlType.Allow));
+                fileSecurity.AddAccessRule(new FileSystemAccessRule(oSecIdentifier, FileSystemRights.Modify, InheritanceFlags.ContainerInherit, PropagationFlags.None, AccessControlType.Allow));
+                fileSecurity.AddAccessRule(new FileSystemAccessRule(oSecIdentifier, FileSystemRights.Modify, InheritanceFlags.ObjectInherit, PropagationFlags.None, AccessControlType.Allow));
                 di.SetAccessControl(fileSecurity);
 
                 return "OK";
@@ -101,6 +103,7 @@ namespace AutoNumInstaller
                 {
                     RegistryKey oReg = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Shared Tools\Web Server Extensions\12.0");
                     sWSSRoot = oReg.GetValue("Location").ToString();
+                    oReg.Close();
                     if (!sWSSRoot.EndsWith("\\")) sWSSRoot += "\\";
 
                     
@@ -145,7 +148,7 @@ namespace AutoNumInstaller
                     }
 
                 }
-                else
+                else if (sAction == "UNINSTALL")
                 {
                     string sStspParms = "-o retractsolution -name AutoRefPackage.wsp -immediate -allcontenturls";
                     ExecuteCommand(sStsAdm, sStspParms, true);
