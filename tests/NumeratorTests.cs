@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Xml.Linq;
 using Microsoft.SharePoint;
 using Xunit;
 
@@ -73,9 +75,10 @@ namespace AutoRef.Tests
         }
 
         [Fact]
-        public void EditingKeepsTheNumber()
+        public void EditingKeepsTheNumberAndNumbersAnItemThatHadNone()
         {
             farm.Host("createlist", "Tickets", "generic", "Ref No");
+            Dictionary<string, string> early = farm.Host("additem", "Tickets", "Early");
             Config("/Lists/Tickets", "T-{{COUNTER}}", 4, 0);
             Dictionary<string, string> item = farm.Host("additem", "Tickets", "First");
 
@@ -83,6 +86,31 @@ namespace AutoRef.Tests
 
             Assert.Equal("Renamed", edited["Title"]);
             Assert.Equal("T-4", edited["Ref No"]);
+            Assert.Equal("", early["Ref No"]);
+            Assert.Equal("T-5", farm.Host("edit", "Tickets", early["ID"], "Title=Later")["Ref No"]);
+        }
+
+        [Fact]
+        public void DocumentKeepsItsNumberWhenItsBackupCannotBeStored()
+        {
+            farm.Host("createlist", "Reports", "library", "Ref No");
+            Config("/Reports", "R-{{COUNTER}}", 1, 0);
+            string file = Directory.GetFiles(Path.Combine(farm.Folder, "content"))[0];
+            XElement site = XElement.Load(file);
+            site.Elements("list").First(l => (string)l.Attribute("title") == "Lorlevo AutoRef Data").Remove();
+            site.Save(file);
+            // A log that can't be written, as when c:\LorlevoLogs is missing.
+            string log = Path.Combine(farm.Folder, "c:\\LorlevoLogs\\websioautonum.log");
+            File.Delete(log);
+            Directory.CreateDirectory(log);
+            try
+            {
+                Assert.Equal("R-1", farm.Host("upload", "Reports", "a.doc")["Ref No"]);
+            }
+            finally
+            {
+                Directory.Delete(log);
+            }
         }
 
         [Fact]

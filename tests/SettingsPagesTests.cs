@@ -116,11 +116,12 @@ namespace AutoRef.Tests
             Assert.Matches("tdNum1\"[^>]* itemType=\"YEAR\"[^>]*><span style='background-color: #ffff66'>YEAR</span>", html);
             Assert.Matches("tdNum4\"[^>]* itemType=\"empty\"", html);
 
-            Result saved = Post(page, new Dictionary<string, string> { { Edit + "tbFormat", "E-{{COUNTER}}" }, { Edit + "fldCounter", "12" }, { Edit + "bSave", "Save" } });
+            Result saved = Post(page, new Dictionary<string, string> { { Edit + "tbFormat", "E'-{{COUNTER}}" }, { Edit + "fldCounter", "12" }, { Edit + "bSave", "Save" } });
             Assert.Equal(302, saved.Status);
             SPListItem item = farm.ConfigList.GetItemById(id);
-            Assert.Equal("E-{{COUNTER}}", item["Format"]);
+            Assert.Equal("E'-{{COUNTER}}", item["Format"]);
             Assert.Equal(12, item["Counter"]);
+            Assert.Contains("value='E&#39;-'/>", farm.Request(page, null).Output);
 
             Result deleted = Post(page, new Dictionary<string, string> { { Edit + "bDelete", "Delete" } });
             Assert.Equal(302, deleted.Status);
@@ -150,6 +151,7 @@ namespace AutoRef.Tests
             main.Update();
 
             Assert.Contains("value=\"77\" name=\"ctl00$PlaceHolderMain$GlobalCounterEdit1$fldCounter\"", farm.Request(page, null).Output);
+            Assert.Contains("value=\"77\" name=\"ctl00$PlaceHolderMain$GlobalCounterEdit1$fldCounter\"", farm.Request(page.Replace("EDIT", "edit"), null).Output);
 
             Result saved = Post(page, new Dictionary<string, string> { { "ctl00$PlaceHolderMain$GlobalCounterEdit1$fldCounter", "100" }, { "ctl00$PlaceHolderMain$GlobalCounterEdit1$bSave", "Save" } });
             Assert.Equal(302, saved.Status);

@@ -60,7 +60,7 @@ namespace Lorlevo.MOSS2007.Features
 "    var sourceUrlCtrl = document.getElementById(urlFieldId);\r\n" +
 "    if(sourceUrlCtrl == null)\r\n" +
 "    {\r\n" +
-"        alert('Could not find control: '+sourceUrlCtrl);\r\n" +
+"        alert('Could not find control: '+urlFieldId);\r\n" +
 "        return;\r\n" +
 "    }\r\n" +
 "\r\n" +
@@ -76,7 +76,7 @@ namespace Lorlevo.MOSS2007.Features
 "  \r\n" +
 "    var res = window.showModalDialog('ws_autoreffldpicker.aspx?lsturl='+sourceUrlCtrl.value+'&dt='+iTime,'',\r\n" +
 "            'dialogHeight=400px;dialogWidth=300px;status=0');\r\n" +
-"    if (res != '')\r\n" +
+"    if (res)\r\n" +
 "    {\r\n" +
 "       var resArray = res.split('^');\r\n" +
 "//      debugger;\r\n" +
@@ -292,9 +292,9 @@ namespace Lorlevo.MOSS2007.Features
             {
                 tbURL.Value = GetSourceUrl(Page.Request.QueryString["SOURCE"]);
                 tbID.Value = Page.Request.QueryString["ID"];
-                tbAction.Value = Page.Request.QueryString["ACTION"].ToUpper();
+                tbAction.Value = (Page.Request.QueryString["ACTION"] ?? "").ToUpper();
 
-                this.ControlMode = Page.Request.QueryString["ACTION"];
+                this.ControlMode = tbAction.Value;
             }
         }
 
@@ -442,7 +442,7 @@ namespace Lorlevo.MOSS2007.Features
                     }
                     else
                     {
-                        tcItem.Text = "<INPUT type='text' style='width:40px! important' value='" + sItem + "'/>";
+                        tcItem.Text = "<INPUT type='text' style='width:40px! important' value='" + SPHttpUtility.HtmlEncode(sItem) + "'/>";
                         tcItem.Attributes.Add("itemType", "text");
                     }
                 }

@@ -158,8 +158,7 @@ namespace Lorlevo.MOSS2007.Features
 
       /// <summary>
       /// Query-string values are captured only on the first request; on postback they come back
-      /// from the hidden fields' view state. A request without ACTION throws here, because ToUpper
-      /// is called on null.
+      /// from the hidden fields' view state. A request without ACTION gets no mode.
       /// </summary>
       protected override void OnLoad(EventArgs e)
       {
@@ -167,10 +166,9 @@ namespace Lorlevo.MOSS2007.Features
          if (!Page.IsPostBack)
          {
             tbURL.Value = Page.Request.QueryString["SOURCE"];
-            // ACTION is upper-cased for tbAction only. ControlMode gets the raw value, so its
-            // cases must match the exact casing sent.
-            tbAction.Value = Page.Request.QueryString["ACTION"].ToUpper();
-            ControlMode = Page.Request.QueryString["ACTION"];
+            // ACTION is upper-cased for tbAction and ControlMode alike, so any casing sent works.
+            tbAction.Value = (Page.Request.QueryString["ACTION"] ?? "").ToUpper();
+            ControlMode = tbAction.Value;
          }
       }
 

@@ -22,6 +22,7 @@ namespace Lorlevo.MOSS2007.Features
       protected Table mainTable;
       protected Boolean bTrial;
       protected Boolean bTrialExpired;
+      private SPSite admSite; //Сайт списка настроек под привилегиями, освобождается вместе с элементом
 
       public IxtaVo()
       {
@@ -277,7 +278,7 @@ namespace Lorlevo.MOSS2007.Features
       {
          CreateBackupList();
 
-         SPSite site = SPContext.Current.Site;
+         SPSite site = admSite = new SPSite(SPContext.Current.Site.ID);
          site.AllowUnsafeUpdates = true;
          SPWeb web = site.RootWeb;
          web.AllowUnsafeUpdates = true;
@@ -303,11 +304,12 @@ namespace Lorlevo.MOSS2007.Features
                spv.Update();
 
             }
-            site.Dispose();
             return srcList;
          }
          catch
          {
+            //Список найден, но не обновлен: это не отсутствие списка
+            if (srcList != null) throw;
             // Создаем список, если его нет
             // Создаем список для автонумерации
             Guid autoNum_listGuid = lists.Add(sConfigName, "Lorlevo Document Identification Number Settings", SPListTemplateType.GenericList);
@@ -362,7 +364,6 @@ namespace Lorlevo.MOSS2007.Features
             newView.Update();
 
 
-            site.Dispose();
             return srcList;
          }
       }
@@ -371,7 +372,7 @@ namespace Lorlevo.MOSS2007.Features
       //Функция создает резервный список, если его необходимо создать
       private void CreateBackupList()
       {
-         SPSite site = SPContext.Current.Site;
+         SPSite site = new SPSite(SPContext.Current.Site.ID);
          site.AllowUnsafeUpdates = true;
          SPWeb web = site.RootWeb;
          web.AllowUnsafeUpdates = true;
@@ -410,6 +411,12 @@ namespace Lorlevo.MOSS2007.Features
 
             site.Dispose();
          }
+      }
+
+      public override void Dispose()
+      {
+         if (admSite != null) admSite.Dispose();
+         base.Dispose();
       }
    }
 

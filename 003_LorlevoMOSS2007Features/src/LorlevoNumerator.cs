@@ -9,6 +9,7 @@ namespace Lorlevo.MOSS2007.Features
     {
         const string sConfigName = "Lorlevo AutoRef Config";
         const string sBackupName = "Lorlevo AutoRef Data";
+        static readonly object oCounterLock = new object();
 
         protected bool bTrial;
         protected bool bTrialExpired;
@@ -70,13 +71,13 @@ namespace Lorlevo.MOSS2007.Features
         private string ListUrl(SPList typeToTarget)
         {
             string defaultViewUrl = typeToTarget.DefaultViewUrl;
-            if (typeToTarget is SPDocumentLibrary)
+            if (typeToTarget is SPDocumentLibrary && defaultViewUrl.Contains("/Forms/"))
             {
-                // For a library the default view lives under "Forms", so cutting just past
-                // "Forms/" and then dropping the trailing slash leaves the library root. For
+                // For a library the default view lives under "Forms", so cutting just before the
+                // last "Forms/" and then dropping the trailing slash leaves the library root. For
                 // example "/sites/a/Docs/Forms/AllItems.aspx" becomes "/sites/a/Docs". The offset
-                // of 6 is the length of "Forms" plus the slash that follows it.
-                int num = defaultViewUrl.IndexOf("Forms") + 6;
+                // of 1 skips the slash in front of "Forms".
+                int num = defaultViewUrl.LastIndexOf("/Forms/") + 1;
                 defaultViewUrl = defaultViewUrl.Remove(num);
                 if (defaultViewUrl.EndsWith("/"))
                 {
@@ -85,8 +86,9 @@ namespace Lorlevo.MOSS2007.Features
             }
             else
             {
-                // For a plain list the default view page sits directly in the list folder, so
-                // removing the last segment leaves the list address. For example
+                // For a plain list, or a library whose default view is not under "Forms", the
+                // default view page sits directly in the list folder, so removing the last
+                // segment leaves the list address. For example
                 // "/sites/a/Lists/Tasks/AllItems.aspx" becomes "/sites/a/Lists/Tasks".
                 int num2 = defaultViewUrl.LastIndexOf("/");
                 defaultViewUrl = defaultViewUrl.Remove(num2);
@@ -242,6 +244,7 @@ namespace Lorlevo.MOSS2007.Features
                 if (bTrialExpired) WriteToLog(properties.ListTitle + "-ItemAdding: Trial Version Expired", bLog);
        
                 string sField = "";
+                bool bNumbered = false;
                 try
                 {
                     string format = "";
@@ -284,8 +287,8 @@ namespace Lorlevo.MOSS2007.Features
 
                     // The lookup of the counter, its increment and its write-back must happen as
                     // one step. If two additions interleaved, both could read the same counter.
-                    // The lock only covers calls that go through this receiver instance.
-                    lock (this)
+                    // The lock is shared by all receiver instances in the process.
+                    lock (oCounterLock)
                     {
                         using (SPSite oAdmSite = GetAdmSite(properties))
                         {
@@ -477,6 +480,7 @@ namespace Lorlevo.MOSS2007.Features
                         // everywhere it occurs.
                         string sRes = format.Replace("{{COUNTER}}", sCnt).Replace("{{YEAR}}", sYear).Replace("{{MONTH}}", sMonth).Replace("{{DAY}}", sDay);
                         properties.AfterProperties[sField] = sRes;
+                        bNumbered = true;
                         if (bDocument)
                         {
                            using (SPSite oAdmSite = GetAdmSite(properties))
@@ -501,9 +505,9 @@ namespace Lorlevo.MOSS2007.Features
                 catch (Exception ex)
                 {
                     WriteToLog(properties.ListTitle + "-ItemAdded: Global Exception: " + ex.Message, bLog);
-                    // On any failure the target field receives the exception text, so the problem
-                    // is visible on the item itself.
-                    properties.AfterProperties[sField] = ex.Message;
+                    // On a failure before the number is set, the target field receives the
+                    // exception text, so the problem is visible on the item itself.
+                    if (!bNumbered) properties.AfterProperties[sField] = ex.Message;
                 }
             }
             );
@@ -700,8 +704,7 @@ namespace Lorlevo.MOSS2007.Features
                             WriteToLog(properties.ListTitle + "-" + src + ": Lorlevo AutoRef Config List not found", bLog);
                             return;
                         }
-                    }
-                }
+                // The config list and its items are used while its site and web are open.
                 WriteToLog(properties.ListTitle + "-" + src + ": Before search config item", bLog);
                 foreach (SPListItem item in oList.Items)
                 {
@@ -891,8 +894,11 @@ namespace Lorlevo.MOSS2007.Features
                         }
                     }
                 }
-                catch
+                catch (Exception ex)
                 {
+                    WriteToLog(properties.ListTitle + "-" + src + ": Error: " + ex.Message, bLog);
+                }
+                    }
                 }
             }
             );
@@ -973,8 +979,7 @@ namespace Lorlevo.MOSS2007.Features
                             WriteToLog(properties.ListTitle + "-ItemUpdating: Lorlevo AutoRef Config List not found", bLog);
                             return;
                         }
-                    }
-                }
+                // The config list and its items are used while its site and web are open.
                 WriteToLog(properties.ListTitle + "-ItemUpdating: Before search config item", bLog);
                 foreach (SPListItem item in oList.Items)
                 {
@@ -1060,8 +1065,11 @@ namespace Lorlevo.MOSS2007.Features
                         }
                     }
                 }
-                catch
+                catch (Exception ex)
                 {
+                    WriteToLog(properties.ListTitle + "-ItemUpdating: Error: " + ex.Message, bLog);
+                }
+                    }
                 }
             }
             );

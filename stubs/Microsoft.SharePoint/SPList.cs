@@ -42,7 +42,7 @@ namespace Microsoft.SharePoint
 
         private SPList Find(Func<XElement, bool> match, string name)
         {
-            XElement list = SPStore.Load(web.Site.File).Elements("list").FirstOrDefault(match);
+            XElement list = SPStore.Load(web.File).Elements("list").FirstOrDefault(match);
             if (list == null)
                 throw new ArgumentException("List '" + name + "' does not exist at site with URL '" + web.Url + "'.");
             return SPList.Of(web, list);
@@ -69,13 +69,13 @@ namespace Microsoft.SharePoint
                 SPField.Element("Created", "Created", SPFieldType.DateTime));
             if (templateType == SPListTemplateType.DocumentLibrary)
                 list.Add(SPField.Element("FileLeafRef", "Name", SPFieldType.File));
-            SPStore.Edit(web.Site.File, site => site.Add(list));
+            SPStore.Edit(web.File, site => site.Add(list));
             return id;
         }
 
         public IEnumerator GetEnumerator()
         {
-            return SPStore.Load(web.Site.File).Elements("list").Select(l => SPList.Of(web, l)).GetEnumerator();
+            return SPStore.Load(web.File).Elements("list").Select(l => SPList.Of(web, l)).GetEnumerator();
         }
     }
 
@@ -102,12 +102,12 @@ namespace Microsoft.SharePoint
         // Runs a change on this list's element in the stored site.
         internal void Edit(Action<XElement> change)
         {
-            SPStore.Edit(ParentWeb.Site.File, site => change(In(site)));
+            SPStore.Edit(ParentWeb.File, site => change(In(site)));
         }
 
         internal XElement Stored
         {
-            get { return In(SPStore.Load(ParentWeb.Site.File)); }
+            get { return In(SPStore.Load(ParentWeb.File)); }
         }
 
         public Guid ID

@@ -86,8 +86,11 @@ namespace Microsoft.SharePoint
             return Url + strUrl;
         }
 
+        internal bool Closed;
+
         public void Dispose()
         {
+            Closed = true;
         }
     }
 
@@ -130,8 +133,23 @@ namespace Microsoft.SharePoint
             throw new FileNotFoundException("No list at " + strUrl);
         }
 
+        private bool closed;
+
+        // The site's file, which the web's lists read and write; a web that was disposed, or whose
+        // site was, can't be used any more.
+        internal string File
+        {
+            get
+            {
+                if (closed || Site.Closed)
+                    throw new InvalidOperationException("Trying to use an SPWeb object that has been closed or disposed and is no longer valid.");
+                return Site.File;
+            }
+        }
+
         public void Dispose()
         {
+            closed = true;
         }
     }
 
@@ -146,10 +164,16 @@ namespace Microsoft.SharePoint
 
     public class SPContext
     {
-        // The site collection and web of the request's URL.
+        // The site collection and web of the request's URL, one pair for the whole request.
         public static SPContext Current
         {
-            get { return new SPContext(); }
+            get
+            {
+                SPContext context = (SPContext)HttpContext.Current.Items["SPContext"];
+                if (context == null)
+                    HttpContext.Current.Items["SPContext"] = context = new SPContext();
+                return context;
+            }
         }
 
         private SPContext()
