@@ -1,5 +1,5 @@
 <%@ Page Language="C#" MasterPageFile="~/_layouts/application.master" %>
 <%@ Register TagPrefix="Lorlevo" Namespace="Lorlevo.MOSS2007.Features" Assembly="Lorlevo.MOSS2007.Features" %>
 <asp:Content ContentPlaceHolderID="PlaceHolderMain" runat="server">
-<Lorlevo:IxtaVo ID="IxtaVo1" runat="server" />
+<Lorlevo:AutoNumConfig ID="AutoNumConfig1" runat="server" />
 </asp:Content>

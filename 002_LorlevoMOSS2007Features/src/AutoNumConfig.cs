@@ -13,7 +13,7 @@ using System.Diagnostics.CodeAnalysis;
 namespace Lorlevo.MOSS2007.Features
 {
    [ToolboxData("<{0}:AutoNumConfig runat=server></{0}:AutoNumConfig>")]
-   public class IxtaVo : WebControl, INamingContainer
+   public class AutoNumConfig : WebControl, INamingContainer
    {
 
       private const String sConfigName = "Lorlevo AutoRef Config"; //Список с настройками
@@ -24,7 +24,7 @@ namespace Lorlevo.MOSS2007.Features
       protected Boolean bTrialExpired;
       private SPSite admSite; //Сайт списка настроек под привилегиями, освобождается вместе с элементом
 
-      public IxtaVo()
+      public AutoNumConfig()
       {
          mainTable = new Table();
          mainTable.Width = Unit.Percentage(100);
