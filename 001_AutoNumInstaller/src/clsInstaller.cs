@@ -41,7 +41,7 @@ namespace AutoNumInstaller
         /// <param name="p_strPath">The complete path to the folder</param>
         /// <returns>Either "OK" if the permissions where updated successfully, 
         ///          or a string "Message" that details what went wrong.</returns>
-        private string AddFullPermissionsOnFolderForUser(String p_strPath)
+        private string AddModifyPermissionsOnFolder(String p_strPath)
         {
             // get the account of the WSS_WPG group
             NTAccount oSecIdentifier = new NTAccount("WSS_WPG");
@@ -71,7 +71,7 @@ namespace AutoNumInstaller
                 if (!bFolderExist)
                 {
                     System.IO.Directory.CreateDirectory(@"c:\LorlevoLogs");
-                    AddFullPermissionsOnFolderForUser(@"c:\LorlevoLogs");
+                    AddModifyPermissionsOnFolder(@"c:\LorlevoLogs");
                 }
             }
             catch (Exception e)

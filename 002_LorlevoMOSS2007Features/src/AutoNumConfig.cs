@@ -136,8 +136,6 @@ namespace Lorlevo.MOSS2007.Features
             SPGridView grid = new SPGridView();
             grid.AutoGenerateColumns = false;
 
-            SPWeb web = SPContext.Current.Web;
-
             // выполняем под привилегиями администратора сайта 
             // чтобы получить доступ к списку настроек
             SPList admList = null;

@@ -34,7 +34,7 @@ namespace Lorlevo.MOSS2007.Features
 
       public GlobalCounterEdit()
       {
-         this.PreRender += new EventHandler(AutoNumEdit_PreRender);
+         this.PreRender += new EventHandler(GlobalCounterEdit_PreRender);
          controlsTable = new Table();
          controlsTable.CellPadding = 0;
          controlsTable.CellSpacing = 0;
@@ -62,7 +62,7 @@ namespace Lorlevo.MOSS2007.Features
          bCancel.CssClass = "ms-ButtonHeightWidth";
       }
 
-      private void AutoNumEdit_PreRender(object sender, EventArgs e)
+      private void GlobalCounterEdit_PreRender(object sender, EventArgs e)
       {
       }
 
@@ -75,7 +75,6 @@ namespace Lorlevo.MOSS2007.Features
          string sCounterLength = "";
          try
          {
-            SPList LibsConfig = SPContext.Current.Web.Lists[sConfigName];
             // Parsing to an int and back normalises the text. For example, " 007" becomes "7".
             // Non-numeric input stops the save before anything is written.
             try { sCounterLength = Convert.ToInt32(fCounterLength.Text.Trim()).ToString(); }

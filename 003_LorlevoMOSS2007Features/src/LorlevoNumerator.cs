@@ -68,17 +68,17 @@ namespace Lorlevo.MOSS2007.Features
             oFile.Close();
         }
 
-        private string ListUrl(SPList typeToTarget)
+        private string ListUrl(SPList oList)
         {
-            string defaultViewUrl = typeToTarget.DefaultViewUrl;
-            if (typeToTarget is SPDocumentLibrary && defaultViewUrl.Contains("/Forms/"))
+            string defaultViewUrl = oList.DefaultViewUrl;
+            if (oList is SPDocumentLibrary && defaultViewUrl.Contains("/Forms/"))
             {
                 // For a library the default view lives under "Forms", so cutting just before the
                 // last "Forms/" and then dropping the trailing slash leaves the library root. For
                 // example "/sites/a/Docs/Forms/AllItems.aspx" becomes "/sites/a/Docs". The offset
                 // of 1 skips the slash in front of "Forms".
-                int num = defaultViewUrl.LastIndexOf("/Forms/") + 1;
-                defaultViewUrl = defaultViewUrl.Remove(num);
+                int iPos = defaultViewUrl.LastIndexOf("/Forms/") + 1;
+                defaultViewUrl = defaultViewUrl.Remove(iPos);
                 if (defaultViewUrl.EndsWith("/"))
                 {
                     defaultViewUrl = defaultViewUrl.Remove(defaultViewUrl.LastIndexOf("/"));
@@ -90,8 +90,8 @@ namespace Lorlevo.MOSS2007.Features
                 // default view page sits directly in the list folder, so removing the last
                 // segment leaves the list address. For example
                 // "/sites/a/Lists/Tasks/AllItems.aspx" becomes "/sites/a/Lists/Tasks".
-                int num2 = defaultViewUrl.LastIndexOf("/");
-                defaultViewUrl = defaultViewUrl.Remove(num2);
+                int iPos = defaultViewUrl.LastIndexOf("/");
+                defaultViewUrl = defaultViewUrl.Remove(iPos);
             }
             return defaultViewUrl;
         }
@@ -264,17 +264,17 @@ namespace Lorlevo.MOSS2007.Features
                             // instead.
                             if (string.IsNullOrEmpty(sHREF))
                             {
-                                SPList typeToTarget = oweb.Lists[properties.ListId];
-                                sHREF = ListUrl(typeToTarget);
+                                SPList oEventList = oweb.Lists[properties.ListId];
+                                sHREF = ListUrl(oEventList);
                                 sHREF = osite.MakeFullUrl(sHREF);
                             }
                             else
                             {
-                                string n = oweb.Url;
+                                string sWebUrl = oweb.Url;
                                 // The web address has no trailing slash, but the relative path
                                 // does not start with one, so a slash is added between them.
-                                if (!n.EndsWith("/")) n += "/";
-                                sHREF = n + sHREF;
+                                if (!sWebUrl.EndsWith("/")) sWebUrl += "/";
+                                sHREF = sWebUrl + sHREF;
                                 bDocument = true; 
                             }
                         }
@@ -669,15 +669,15 @@ namespace Lorlevo.MOSS2007.Features
                     {
                         if (string.IsNullOrEmpty(sHREF))
                         {
-                            SPList typeToTarget = oweb.Lists[properties.ListId];
-                            sHREF = ListUrl(typeToTarget);
+                            SPList oEventList = oweb.Lists[properties.ListId];
+                            sHREF = ListUrl(oEventList);
                             sHREF = osite.MakeFullUrl(sHREF);
                         }
                         else
                         {
-                            string n = oweb.Url;
-                            if (!n.EndsWith("/")) n += "/";
-                            sHREF = n + sHREF;
+                            string sWebUrl = oweb.Url;
+                            if (!sWebUrl.EndsWith("/")) sWebUrl += "/";
+                            sHREF = sWebUrl + sHREF;
                             bDocument = true; 
                         }
                     }
@@ -826,11 +826,11 @@ namespace Lorlevo.MOSS2007.Features
                     {
                         WriteToLog(src + ": Block before properties is empty and property on item is empty", bLog);
                         //in before properties нет никого и display по элементу пуст
-                        string sCounter = "";
+                        string sRefField = "";
                         string sBackupCounter = "";
                         // The backup record's field name goes into a local variable that is not
                         // used. The stored number is reused as is.
-                        if (bDocument) sBackupCounter = GetBackupCounter(oItem.Web, sHREF, ref sCounter);
+                        if (bDocument) sBackupCounter = GetBackupCounter(oItem.Web, sHREF, ref sRefField);
                         if (sBackupCounter == "")
                         {
                             string format = oItem["Format"].ToString();
@@ -932,7 +932,6 @@ namespace Lorlevo.MOSS2007.Features
                 SPList oList = null;
                 SPListItem oItem = null;
                 int iLength = 0;
-                bool bDocument = false;
 
                 string sHREF = properties.AfterUrl;
                 using (SPSite osite = new SPSite(properties.WebUrl))
@@ -941,19 +940,18 @@ namespace Lorlevo.MOSS2007.Features
                     {
                         if (string.IsNullOrEmpty(sHREF))
                         {
-                            SPList typeToTarget = oweb.Lists[properties.ListId];
+                            SPList oEventList = oweb.Lists[properties.ListId];
                             // Changes to the configuration list itself are left alone, so its own
                             // entries can be edited freely.
-                            if (typeToTarget.Title == sConfigName) return;
-                            sHREF = ListUrl(typeToTarget);
+                            if (oEventList.Title == sConfigName) return;
+                            sHREF = ListUrl(oEventList);
                             sHREF = osite.MakeFullUrl(sHREF);
                         }
                         else
                         {
-                            string n = oweb.Url;
-                            if (!n.EndsWith("/")) n += "/";
-                            sHREF = n + sHREF;
-                            bDocument = true; 
+                            string sWebUrl = oweb.Url;
+                            if (!sWebUrl.EndsWith("/")) sWebUrl += "/";
+                            sHREF = sWebUrl + sHREF;
                         }
                     }
                 }
