@@ -80,10 +80,10 @@ namespace Lorlevo.MOSS2007.Features
             try { sCounterLength = Convert.ToInt32(fCounterLength.Text.Trim()).ToString(); }
             catch
             {
-               Label fError = new Label();
-               fError.Text = "Value for field 'Counter Minimal Length' is invalid";
-               fError.CssClass = "ms-formvalidation";
-               this.Controls.Add(fError);
+               Label lError = new Label();
+               lError.Text = "Value for field 'Counter Minimal Length' is invalid";
+               lError.CssClass = "ms-formvalidation";
+               this.Controls.Add(lError);
                return;
             }
 
@@ -118,10 +118,10 @@ namespace Lorlevo.MOSS2007.Features
          }
          catch (Exception ex)
          {
-            Label fError = new Label();
-            fError.Text = ex.Message;
-            fError.CssClass = "ms-formvalidation";
-            this.Controls.Add(fError);
+            Label lError = new Label();
+            lError.Text = ex.Message;
+            lError.CssClass = "ms-formvalidation";
+            this.Controls.Add(lError);
          }
       }
 
